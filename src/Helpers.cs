@@ -1,0 +1,24 @@
+using System;
+using System.Net.Http;
+using System.Net.NetworkInformation;
+
+namespace HideoutPlus
+{
+    public static class Helpers
+    {
+        public static void SendCrashReport(string gameID, string gameVersion, string modVersion, string modules, string exMessage, string exStackTrace)
+        {
+            if (CheckInternetConnection())
+                using (HttpClient client = new HttpClient())
+                    _ = client.GetAsync($"https://script.google.com/macros/s/YOUR_SCRIPT_ID/exec?gameID={Escape(gameID)}&gameVersion={Escape(gameVersion)}&modVersion={Escape(modVersion)}&modules={Escape(modules)}&exMessage={Escape(exMessage)}&exStackTrace={Escape(exStackTrace)}").Result;
+        }
+        private static string Escape(string value)
+        {
+            return Uri.EscapeDataString(value ?? string.Empty);
+        }
+        private static bool CheckInternetConnection()
+        {
+            return new Ping().Send("www.google.com").Status == IPStatus.Success;
+        }
+    }
+}
