@@ -1,5 +1,5 @@
 using Helpers;
-using HideoutPlus.Helpers;
+using static HideoutPlus.Helpers;
 using MCM.Abstractions.Base.Global;
 using System;
 using System.Collections.Generic;
