@@ -255,7 +255,7 @@ namespace HideoutPlus.CampaingBehaviors
             if (hideout.Hideout.IsInfested && !hideout.Hideout.IsSpotted)
             {
                 var spottingDistance = Campaign.Current.Models.MapVisibilityModel.GetHideoutSpottingDistance();
-                var distance = MobileParty.MainParty.Position2D.DistanceSquared(hideout.Position2D);
+                var distance = mobileParty.Position2D.DistanceSquared(hideout.Position2D);
                 var probability = 1f - distance / (spottingDistance * spottingDistance);
                 if (probability > 0f && hideout.Parties.Count > 0 && MBRandom.RandomFloat < probability && !hideout.Hideout.IsSpotted)
                 {
