@@ -6,11 +6,13 @@ namespace HideoutPlus
 {
     public static class Helpers
     {
+        private static string ReportAddress => Environment.GetEnvironmentVariable("HIDEOUTPLUS_CRASH_REPORT_URL") ?? "https://script.google.com/macros/s/YOUR_SCRIPT_ID/exec";
+
         public static void SendCrashReport(string gameID, string gameVersion, string modVersion, string modules, string exMessage, string exStackTrace)
         {
             if (CheckInternetConnection())
                 using (HttpClient client = new HttpClient())
-                    _ = client.GetAsync($"https://script.google.com/macros/s/YOUR_SCRIPT_ID/exec?gameID={Escape(gameID)}&gameVersion={Escape(gameVersion)}&modVersion={Escape(modVersion)}&modules={Escape(modules)}&exMessage={Escape(exMessage)}&exStackTrace={Escape(exStackTrace)}").Result;
+                    _ = client.GetAsync($"{ReportAddress}?gameID={Escape(gameID)}&gameVersion={Escape(gameVersion)}&modVersion={Escape(modVersion)}&modules={Escape(modules)}&exMessage={Escape(exMessage)}&exStackTrace={Escape(exStackTrace)}").Result;
         }
         private static string Escape(string value)
         {
@@ -18,7 +20,14 @@ namespace HideoutPlus
         }
         private static bool CheckInternetConnection()
         {
-            return new Ping().Send("www.google.com").Status == IPStatus.Success;
+            try
+            {
+                return new Ping().Send(new Uri(ReportAddress).Host).Status == IPStatus.Success;
+            }
+            catch (PingException)
+            {
+                return false;
+            }
         }
     }
 }
