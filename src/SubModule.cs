@@ -11,6 +11,8 @@ namespace HideoutPlus
 {
     public class SubModule : MBSubModuleBase
     {
+        private static EventHandler<System.Runtime.ExceptionServices.FirstChanceExceptionEventArgs> _crashReportHandler;
+
         protected override void OnBeforeInitialModuleScreenSetAsRoot()
         {
             new Harmony("HideoutPlus.Harmony").PatchAll(Assembly.GetExecutingAssembly());
@@ -22,13 +24,15 @@ namespace HideoutPlus
             {
                 campaignGameStarter.AddBehavior(new HideoutBehavior());
                 if (GlobalSettings<Settings>.Instance.PartyAttack) campaignGameStarter.AddBehavior(new PartyBehavior());
-                AppDomain.CurrentDomain.FirstChanceException += (object source, System.Runtime.ExceptionServices.FirstChanceExceptionEventArgs e) =>
+                AppDomain.CurrentDomain.FirstChanceException -= _crashReportHandler;
+                _crashReportHandler = (object source, System.Runtime.ExceptionServices.FirstChanceExceptionEventArgs e) =>
                 {
                     if (e.Exception.Source == "HideoutPlus" && GlobalSettings<Settings>.Instance.SendCrashReport)
                     {
                         Helpers.SendCrashReport(campaign.UniqueGameId, campaign.NewGameVersion, Assembly.GetExecutingAssembly().GetName().Version.ToString(), string.Join(",", TaleWorlds.Engine.Utilities.GetModulesNames()), e.Exception.Message, e.Exception.StackTrace);
                     }
                 };
+                AppDomain.CurrentDomain.FirstChanceException += _crashReportHandler;
             }
         }
     }
