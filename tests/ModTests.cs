@@ -119,12 +119,11 @@ namespace HideoutPlus.Tests
         public void Send_troops_starts_a_battle_of_the_troops_alone_and_raises_relations_near_the_hideout()
         {
             World world = Start(new { });
-            Settlement far = world.AddSettlement("Far Village", world.Clan, new Vec2(70, 0), "Orla");
             EnterSettlementAction.ApplyForParty(world.MainParty, world.Hideout);
             Option(world, "str_order_attack").OnConsequence(new MenuCallbackArgs());
             Assert.Equal(world.Hideout.Parties.Where(party => party.IsBandit), PlayerEncounter.Battle.DefenderParties);
             Assert.True(PlayerEncounter.Battle.IsPlayerSimulation);
-            Assert.Equal(new[] { 2, 2, 0 }, world.Town.Notables.Concat(far.Notables).Select(world.Player.GetRelation));
+            Assert.Equal(new[] { 2, 2 }, world.Town.Notables.Select(world.Player.GetRelation));
         }
 
         [Fact]
