@@ -80,19 +80,19 @@ namespace MCM.Abstractions.Attributes.v2
 {
     public sealed class SettingPropertyBoolAttribute : BaseSettingPropertyAttribute
     {
-        public SettingPropertyBoolAttribute(string displayName)  { }
+        public SettingPropertyBoolAttribute(string displayName) { }
 
         public bool IsToggle { get; set; }
     }
 
     public sealed class SettingPropertyIntegerAttribute : BaseSettingPropertyAttribute
     {
-        public SettingPropertyIntegerAttribute(string displayName, int minValue, int maxValue, string valueFormat)  { }
+        public SettingPropertyIntegerAttribute(string displayName, int minValue, int maxValue, string valueFormat) { }
     }
 
     public sealed class SettingPropertyDropdownAttribute : BaseSettingPropertyAttribute
     {
-        public SettingPropertyDropdownAttribute(string displayName)  { }
+        public SettingPropertyDropdownAttribute(string displayName) { }
     }
 }
 
