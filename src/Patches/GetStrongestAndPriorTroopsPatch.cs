@@ -16,29 +16,29 @@ namespace HideoutPlus.Patches
         {
             if(GlobalSettings<Settings>.Instance.TroopsSelect.SelectedIndex != 0) return true;
             TroopRoster troopRoster = TroopRoster.CreateDummyTroopRoster();
-            List<CharacterObject> sortedHeroes = roster.Select(s => s.Troop).OrderByDescending(o => o.Level).ToList();
-            List<CharacterObject> list = sortedHeroes.OrderByDescending(o => o.Level).Where(w => w.IsHero).ToList();
-            if(sortedHeroes.Any(x => x.IsPlayerCharacter))
+            List<CharacterObject> sortedTroops = roster.Select(s => s.Troop).OrderByDescending(o => o.Level).ToList();
+            List<CharacterObject> sortedHeroes = sortedTroops.OrderByDescending(o => o.Level).Where(w => w.IsHero).ToList();
+            if(sortedTroops.Any(x => x.IsPlayerCharacter))
             {
+                sortedTroops.Remove(CharacterObject.PlayerCharacter);
                 sortedHeroes.Remove(CharacterObject.PlayerCharacter);
-                list.Remove(CharacterObject.PlayerCharacter);
                 if (includePlayer)
                 {
                     troopRoster.AddToCounts(CharacterObject.PlayerCharacter, 1);
                     maxTroopCount--;
                 }
             }
-            int num = MathF.Min(list.Count(), maxTroopCount);
-            for (int i = 0; i < num; i++)
+            int heroCount = MathF.Min(sortedHeroes.Count(), maxTroopCount);
+            for (int i = 0; i < heroCount; i++)
             {
-                troopRoster.AddToCounts(list[i], 1);
-                sortedHeroes.Remove(list[i]);
+                troopRoster.AddToCounts(sortedHeroes[i], 1);
+                sortedTroops.Remove(sortedHeroes[i]);
             }
-            int count = sortedHeroes.Count();
-            for (int j = 0; j < maxTroopCount - num; j++)
+            int count = sortedTroops.Count();
+            for (int j = 0; j < maxTroopCount - heroCount; j++)
             {
                 if (j > count - 1) break;
-                troopRoster.AddToCounts(sortedHeroes[j], 1);
+                troopRoster.AddToCounts(sortedTroops[j], 1);
             }
             __result = troopRoster;
             return false;
