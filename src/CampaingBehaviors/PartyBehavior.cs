@@ -85,7 +85,7 @@ namespace HideoutPlus.CampaingBehaviors
                     else
                     {
                         mobileParty.Ai.SetMovePatrolAroundSettlement(nearestSettlement);
-                        _encounteringHideouts = _encounteringHideouts.Where(w => w.Key != nearestHideout).ToDictionary(t => t.Key, t => t.Value); ;
+                        _encounteringHideouts = _encounteringHideouts.Where(w => w.Key != nearestHideout).ToDictionary(t => t.Key, t => t.Value);
                     }
                 }
             }
@@ -283,8 +283,8 @@ namespace HideoutPlus.CampaingBehaviors
                         return;
                     }
 
-                    MobileParty randomElement = banditParties.GetRandomElement();
-                    MBList<TroopRosterElement> troopRoster = randomElement.MemberRoster.GetTroopRoster();
+                    MobileParty banditParty = banditParties.GetRandomElement();
+                    MBList<TroopRosterElement> troopRoster = banditParty.MemberRoster.GetTroopRoster();
                     List<(TroopRosterElement, float)> weightedTroops = new List<(TroopRosterElement, float)>();
                     foreach (TroopRosterElement item in troopRoster)
                     {
@@ -292,11 +292,11 @@ namespace HideoutPlus.CampaingBehaviors
                     }
 
                     TroopRosterElement troopRosterElement = MBRandom.ChooseWeighted(weightedTroops);
-                    randomElement.MemberRoster.AddToCounts(troopRosterElement.Character, -1);
+                    banditParty.MemberRoster.AddToCounts(troopRosterElement.Character, -1);
                     troopsToRemove--;
-                    if (randomElement.MemberRoster.TotalHealthyCount == 1)
+                    if (banditParty.MemberRoster.TotalHealthyCount == 1)
                     {
-                        banditParties.Remove(randomElement);
+                        banditParties.Remove(banditParty);
                     }
                 }
             }
@@ -307,16 +307,16 @@ namespace HideoutPlus.CampaingBehaviors
                                                             select y.Number == 0 || y.Character.Culture.BanditBoss == y.Character || y.Character.IsHero).All((bool y) => y));
                 while (troopsToAdd > 0 && banditParties.Count > 0)
                 {
-                    MobileParty randomElement2 = banditParties.GetRandomElement();
-                    MBList<TroopRosterElement> troopRoster2 = randomElement2.MemberRoster.GetTroopRoster();
-                    List<(TroopRosterElement, float)> weightedTroops2 = new List<(TroopRosterElement, float)>();
-                    foreach (TroopRosterElement item2 in troopRoster2)
+                    MobileParty banditParty = banditParties.GetRandomElement();
+                    MBList<TroopRosterElement> troopRoster = banditParty.MemberRoster.GetTroopRoster();
+                    List<(TroopRosterElement, float)> weightedTroops = new List<(TroopRosterElement, float)>();
+                    foreach (TroopRosterElement item in troopRoster)
                     {
-                        weightedTroops2.Add((item2, item2.Number * ((item2.Character.Culture.BanditBoss == item2.Character || item2.Character.IsHero) ? 0 : 1)));
+                        weightedTroops.Add((item, item.Number * ((item.Character.Culture.BanditBoss == item.Character || item.Character.IsHero) ? 0 : 1)));
                     }
 
-                    TroopRosterElement troopRosterElement2 = MBRandom.ChooseWeighted(weightedTroops2);
-                    randomElement2.MemberRoster.AddToCounts(troopRosterElement2.Character, 1);
+                    TroopRosterElement troopRosterElement = MBRandom.ChooseWeighted(weightedTroops);
+                    banditParty.MemberRoster.AddToCounts(troopRosterElement.Character, 1);
                     troopsToAdd--;
                 }
             }
